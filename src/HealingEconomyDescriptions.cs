@@ -1,0 +1,20 @@
+using System;
+using System.Text.RegularExpressions;
+using On.RoR2;
+
+namespace DalsaNia;
+
+internal sealed class HealingEconomyDescriptions : IDisposable
+{
+   readonly Func<PhaseSettings> settings;
+   /// <summary>
+   /// The hook is added on construction, and Dispose is the only place that removes it.
+   /// </summary>
+   internal HealingEconomyDescriptions(Func<PhaseSettings> settings) { this.settings = settings; Language.GetLocalizedStringByToken += Describe; }
+   /// <summary>
+   /// Only tier 5 to 8 descriptions are touched. The gold line skips tier 5 because the gold change
+   /// is active only from Eclipse 6. The curse line is rewritten only on tier 8.
+   /// </summary>
+   string Describe(Language.orig_GetLocalizedStringByToken orig, RoR2.Language self, string token) { var value = orig(self, token); var configured = settings(); if (configured == null || !Regex.IsMatch(token, "^ECLIPSE_[5-8]_DESCRIPTION$"))return value; if (configured.HealingOverTime) value = EclipseDescriptionText.ReplaceLine(value, 5, "Healing -25%; all healing delivered over time."); if (configured.EnemyGoldGrowth && token != "ECLIPSE_5_DESCRIPTION")value = EclipseDescriptionText.ReplaceLine(value, 6, "Gold gain scales worse through runs"); if (configured.AbilityCurseExemption && token == "ECLIPSE_8_DESCRIPTION")value = EclipseDescriptionText.ReplaceLine(value, 8, "Permanent health loss from damage; Self-damaging abilities excluded"); return value; }
+   public void Dispose() => Language.GetLocalizedStringByToken -= Describe;
+}
