@@ -35,11 +35,11 @@ namespace DalsaNia {
       bool baseAllows = settings.Income && standard && currentScene &&
         Stage.instance && !departing && !SceneExitController.isRunning &&
         !run.isGameOverServer;
-      if (baseAllows) baseAllows = settings.IncomeStages == PhaseSettings.IncomeScope.Standard
+      if (baseAllows) baseAllows = settings.IncomeStages == IncomeStagePolicy.VerifiedOrdinaryStages
         ? GameplayRules.IsIncomeScene(currentScene.cachedName)
         : currentScene.cachedName == "goldshores" ||
           currentScene.sceneType == SceneType.Stage ||
-          currentScene.sceneType == SceneType.Special;
+          currentScene.sceneType == SceneType.UntimedStage;
       // Purchasable loot is checked before hostiles, so the stage gate also sees it while enemies
       // are alive.
       bool stagePurchasable = baseAllows && HasPurchasableLoot();
