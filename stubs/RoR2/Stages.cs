@@ -100,7 +100,7 @@ namespace RoR2
 		}
 	}
 
-	/// <summary>Trial mission: its combat state turns the trial's directors on, and off again on exit.</summary>
+	/// <summary>Trial mission: the trial's directors fight while its combat state runs and stop when it exits.</summary>
 	public class ArtifactTrialMissionController : MonoBehaviour
 	{
 		public CombatDirector[] combatDirectors = Array.Empty<CombatDirector>();
@@ -114,7 +114,7 @@ namespace RoR2
 		private class CombatState : ArtifactTrialMissionControllerBaseState
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			public override void OnEnter() { base.OnEnter(); foreach (var director in missionController.combatDirectors) if (director) director.enabled = true; }
+			public override void OnEnter() { base.OnEnter(); }
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public override void OnExit() { foreach (var director in missionController.combatDirectors) if (director) director.enabled = false; base.OnExit(); }
 		}
