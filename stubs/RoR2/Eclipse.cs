@@ -62,13 +62,13 @@ namespace RoR2
 		/// <summary>The Eclipse level whose penalties apply, stored by OverrideRuleChoices.</summary>
 		public int penaltyLevel;
 		static readonly Dictionary<SurvivorDef, List<UnlockableDef>> unlockables = new Dictionary<SurvivorDef, List<UnlockableDef>>();
-		/// <summary>One unlockable per level from minUnlockableEclipseLevel to 8: holding level L's means Eclipse L-1 was won.</summary>
+		/// <summary>One unlockable per level from minUnlockableEclipseLevel to maxEclipseLevel + 1: holding level L's means Eclipse L-1 was won.</summary>
 		public static List<UnlockableDef> GetEclipseLevelUnlockablesForSurvivor(SurvivorDef survivor)
 		{
 			if (!unlockables.TryGetValue(survivor, out var list))
 			{
 				list = new List<UnlockableDef>();
-				for (int level = minUnlockableEclipseLevel; level <= maxEclipseLevel; level++) list.Add(new UnlockableDef("Eclipse." + survivor.name + "." + level));
+				for (int level = minUnlockableEclipseLevel; level <= maxEclipseLevel + 1; level++) list.Add(new UnlockableDef("Eclipse." + survivor.name + "." + level));
 				unlockables[survivor] = list;
 			}
 			return new List<UnlockableDef>(list);
