@@ -248,6 +248,7 @@ namespace RoR2
 		private Dictionary<LemurianEggController, GameObject> eggLockInfoMap = new Dictionary<LemurianEggController, GameObject>();
 		bool Outside(Component target) => (target.transform.position - transform.position).sqrMagnitude > radius * radius;
 		GameObject NewLock(Component target) { var obj = new GameObject("PurchaseLock"); obj.transform.position = target.transform.position; NetworkServer.Spawn(obj); if (target.TryGetComponent(out SpecialObjectAttributes attributes)) attributes.Networklocked = true; return obj; }
+		static void Unlock(Component target) { if (target.TryGetComponent(out SpecialObjectAttributes attributes)) attributes.Networklocked = false; }
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void FixedUpdate()
 		{
@@ -260,8 +261,8 @@ namespace RoR2
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnDisable()
 		{
-			foreach (var pair in lockObjectMap.ToArray()) { if (pair.Key && pair.Key.lockGameObject == pair.Value) pair.Key.NetworklockGameObject = null; if (pair.Value) NetworkServer.Destroy(pair.Value); }
-			foreach (var pair in eggLockInfoMap.ToArray()) { if (pair.Key && pair.Key.lockGameObject == pair.Value) { pair.Key.NetworklockGameObject = null; pair.Key.SetInteractabilityServer(true); } if (pair.Value) NetworkServer.Destroy(pair.Value); }
+			foreach (var pair in lockObjectMap.ToArray()) { if (pair.Key && pair.Key.lockGameObject == pair.Value) { pair.Key.NetworklockGameObject = null; Unlock(pair.Key); } if (pair.Value) NetworkServer.Destroy(pair.Value); }
+			foreach (var pair in eggLockInfoMap.ToArray()) { if (pair.Key && pair.Key.lockGameObject == pair.Value) { pair.Key.NetworklockGameObject = null; pair.Key.SetInteractabilityServer(true); Unlock(pair.Key); } if (pair.Value) NetworkServer.Destroy(pair.Value); }
 			lockObjectMap.Clear(); eggLockInfoMap.Clear();
 		}
 	}
