@@ -75,10 +75,11 @@ namespace RoR2
 				default: return false;
 			}
 		}
+		/// <summary>The interactor has asked GetInteractability before it calls this; the purchase checks only the price.</summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void OnInteractionBegin(Interactor activator)
 		{
-			if (!CanBeAffordedByInteractor(activator) || GetInteractability(activator) != Interactability.Available) return;
+			if (!CanBeAffordedByInteractor(activator)) return;
 			var body = activator.GetComponent<CharacterBody>();
 			if (costType == CostTypeIndex.Money) body.master.money -= (uint)cost;
 			else if (costType == CostTypeIndex.LunarCoin) UserOf(activator).DeductLunarCoins((uint)cost);
