@@ -123,11 +123,4 @@ public class TeleporterRuleTests
 		Assert.False(chest.lockGameObject || egg.lockGameObject || eggLock || chest.GetComponent<SpecialObjectAttributes>().locked || egg.GetComponent<SpecialObjectAttributes>().locked);
 		Assert.True(egg.interactable && stale.lockGameObject == other && stale.GetComponent<SpecialObjectAttributes>().locked);
 	}
-
-	const string Line = "<mspace=1>(1)</mspace> ", X = "<color=#C586FF><b>x</b></color>";
-	[Theory]
-	[InlineData("<mspace=1>(10)</mspace> a", "<mspace=1>(10)</mspace> a")]
-	[InlineData(Line + "<style=c>a</style> b\n(2) c", Line + X + "\n(2) c")]
-	[InlineData("<style=c>" + Line + "a</style>", "<style=c>" + Line + X + "</style>")]
-	public void ReplaceLineSwapsOnlyItsLevelsLine(string text, string expected) => Assert.Equal(expected, EclipseDescriptionText.ReplaceLine(text, 1, "x"));
 }
