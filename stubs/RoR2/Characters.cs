@@ -152,8 +152,7 @@ namespace RoR2
 
 	public class CharacterBody : NetworkBehaviour
 	{
-		static readonly List<CharacterBody> instances = new List<CharacterBody>();
-		public static IReadOnlyList<CharacterBody> readOnlyInstancesList => instances;
+		public static IReadOnlyList<CharacterBody> readOnlyInstancesList => InstanceTracker.GetInstancesList<CharacterBody>();
 		public static event Action<CharacterBody> onBodyStartGlobal;
 		public CharacterMaster master;
 		public Inventory inventory;
@@ -165,8 +164,8 @@ namespace RoR2
 		public HealthComponent healthComponent => GetComponent<HealthComponent>();
 		public Vector3 corePosition => transform.position;
 		protected void Awake() { if (!GetComponent<TeamComponent>()) gameObject.AddComponent<TeamComponent>(); if (!GetComponent<HealthComponent>()) gameObject.AddComponent<HealthComponent>(); }
-		protected void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
-		protected void OnDisable() => instances.Remove(this);
+		protected void OnEnable() => InstanceTracker.Add(this);
+		protected void OnDisable() => InstanceTracker.Remove(this);
 		protected void Start()
 		{
 			var health = healthComponent; health.health = health.fullHealth;
