@@ -42,20 +42,15 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Logger.Write($"[{level,-7}: {SourceName}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
     public static class Logger
     {
         // Every logged line, e.g. "[Info   : DalsaNia] text", for the host to read.
         public static List<string> Lines { get; } = new();
-        // Also print each line to the console.
-        public static bool Echo { get; set; }
         public static void Clear() { lock (Lines) Lines.Clear(); }
-        internal static void Write(string line) { lock (Lines) Lines.Add(line); if (Echo) Console.WriteLine(line); }
+        internal static void Write(string line) { lock (Lines) Lines.Add(line); }
     }
 }

@@ -14,7 +14,7 @@ namespace RoR2
 
 	public class SceneDef : UnityEngine.Object
 	{
-		public string cachedName; public SceneType sceneType = SceneType.Stage; public int stageOrder;
+		public string cachedName; public SceneType sceneType = SceneType.Stage;
 		public SceneDef(string name, SceneType type) { this.name = cachedName = name; sceneType = type; }
 	}
 
@@ -108,16 +108,15 @@ namespace RoR2
 
 	public class NetworkUser : NetworkBehaviour
 	{
-		static readonly List<NetworkUser> instances = new List<NetworkUser>();
-		public static IReadOnlyList<NetworkUser> readOnlyInstancesList => instances;
+		public static IReadOnlyList<NetworkUser> readOnlyInstancesList => InstanceTracker.GetInstancesList<NetworkUser>();
 		public static event Action<NetworkUser> onNetworkUserLoadedSceneServer;
 		public CharacterMaster master;
 		public NetworkUserId id;
 		public bool isParticipating = true;
 		public uint lunarCoins;
 		public LocalUser localUser;
-		protected void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
-		protected void OnDisable() => instances.Remove(this);
+		protected void OnEnable() => InstanceTracker.Add(this);
+		protected void OnDisable() => InstanceTracker.Remove(this);
 		/// <summary>The host's part calls this when the user finished loading the scene.</summary>
 		public void LoadedScene() => onNetworkUserLoadedSceneServer?.Invoke(this);
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -125,7 +124,7 @@ namespace RoR2
 		public void AwardLunarCoins(uint count) { lunarCoins += count; }
 	}
 
-	public class LocalUser { public UserProfile userProfile; public NetworkUser currentNetworkUser; }
+	public class LocalUser { public UserProfile userProfile; }
 	public static class LocalUserManager
 	{
 		public static readonly List<LocalUser> localUsers = new List<LocalUser>();

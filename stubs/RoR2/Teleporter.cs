@@ -18,7 +18,6 @@ namespace EntityStates
 		public Transform transform => outer ? outer.transform : null;
 		public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
 		public HealthComponent healthComponent => outer ? outer.GetComponent<HealthComponent>() : null;
-		public bool isAuthority => NetworkServer.active;
 		public float fixedAge;
 		public virtual void OnEnter() { }
 		public virtual void OnExit() { }

@@ -17,7 +17,6 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public TextAlignmentOptions alignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
-        public void SetText(string value) => text = value;
     }
     public class TextMeshProUGUI : TMP_Text { }
 }

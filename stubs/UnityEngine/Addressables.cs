@@ -12,20 +12,14 @@ namespace UnityEngine.AddressableAssets
         static readonly Dictionary<string, Object> assets = new();
         // Not Unity API: addresses listed here stay loading (IsDone false) until removed or WaitForCompletion.
         public static readonly HashSet<string> Pending = new();
-        // Not Unity API: handles loaded and not yet released.
-        public static int OpenHandles { get; internal set; }
         // Not Unity API: the host's part registers an asset under an address (a GameObject becomes a prefab-like asset).
         public static void Register(string key, Object asset) { assets[key] = asset; if (asset is GameObject) Object.MarkAsAsset(asset); }
-        public static void Unregister(string key) => assets.Remove(key);
         internal static Object Lookup(string key) => key != null && assets.TryGetValue(key, out var asset) ? asset : null;
-        internal static void Reset() { assets.Clear(); Pending.Clear(); OpenHandles = 0; }
+        internal static void Reset() { assets.Clear(); Pending.Clear(); }
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
-        {
-            OpenHandles++;
-            return new AsyncOperationHandle<TObject>(new LoadOperation(key?.ToString(), typeof(TObject)));
-        }
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { handle.Operation.released = true; OpenHandles--; }
+            => new AsyncOperationHandle<TObject>(new LoadOperation(key?.ToString(), typeof(TObject)));
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { handle.Operation.released = true; }
     }
 }
 

@@ -20,7 +20,6 @@ public class Object
         get => this is Component c && c.go is not null ? c.go.name : objectName;
         set { if (this is Component c && c.go is not null) c.go.name = value; else objectName = value; }
     }
-    public int GetInstanceID() => id;
     public override string ToString() => (this ? name : "null") + " (" + GetType().FullName + ")";
     public override bool Equals(object other) => ReferenceEquals(this, other) || other is null && !this;
     public override int GetHashCode() => id;
@@ -53,7 +52,6 @@ public class Object
             { if (g is T self) found.Add(self); found.AddRange(g.components.OfType<T>()); }
         return found.ToArray();
     }
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, default);
     public static T Instantiate<T>(T original, Transform parent, bool worldSpace = false) where T : Object => (T)Clone(original, parent, worldSpace, null, default);
@@ -257,7 +255,7 @@ public class ScriptableObject : Object
     internal override void DestroyNow() { dying = true; EngineLoop.Send(this, "OnDisable"); EngineLoop.Send(this, "OnDestroy"); destroyed = true; }
 }
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     [NonSerialized] internal Transform parentT;
     [NonSerialized] internal readonly List<Transform> children = new();
@@ -280,7 +278,6 @@ public class Transform : Component, IEnumerable
     public Transform parent { get => parentT; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
     public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public void SetParent(Transform parent, bool worldPositionStays = true)
     {
         if (ReferenceEquals(parent, parentT)) return;
@@ -302,7 +299,6 @@ public class Transform : Component, IEnumerable
     }
     public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
     public void SetSiblingIndex(int index) { if (parentT is not { } p) return; p.children.Remove(this); p.children.Insert(Math.Clamp(index, 0, p.children.Count), this); }
-    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 }
 
 // Plain rect maths, no layout pass: size = parent rect size * (anchorMax - anchorMin) + sizeDelta; without a RectTransform

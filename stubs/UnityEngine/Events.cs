@@ -12,9 +12,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         private protected readonly List<Delegate> calls = new();
-        // Not Unity API: how many runtime listeners are attached.
-        public int ListenerCount => calls.Count;
-        public void RemoveAllListeners() => calls.Clear();
         private protected void Add(Delegate call) { if (call != null) calls.Add(call); }
         private protected void Remove(Delegate call) => calls.RemoveAll(c => c.Equals(call));
     }

@@ -86,8 +86,6 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
-    public static Color clear => new(0, 0, 0, 0);
     public static bool operator ==(Color x, Color y) => x.Equals(y);
     public static bool operator !=(Color x, Color y) => !x.Equals(y);
     public override bool Equals(object o) => o is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
@@ -120,7 +118,7 @@ public class RectOffset
 
 public static class Mathf
 {
-    public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI, Infinity = float.PositiveInfinity;
+    public const float Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI, Infinity = float.PositiveInfinity;
     public static readonly float Epsilon = float.Epsilon;
     public static float Abs(float f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
@@ -135,5 +133,4 @@ public static class Mathf
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f); // halves go to the even neighbour
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
 }

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Networking, used only to build and run this repo here.
 using System;
 using System.IO;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
@@ -38,18 +37,15 @@ namespace UnityEngine.Networking
         [NonSerialized] internal NetworkInstanceId id;
         // 0 until NetworkServer.Spawn.
         public NetworkInstanceId netId => id;
-        public bool isServer => NetworkServer.active && id.Value != 0;
     }
 
     public class NetworkBehaviour : MonoBehaviour
     {
         // The netId of the NetworkIdentity on this object, 0 if there is none.
         public NetworkInstanceId netId { get { var identity = GetComponent<NetworkIdentity>(); return identity ? identity.netId : default; } }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => true;
     }
 
-    // Little-endian; a string is a ushort byte count followed by UTF-8 bytes.
+    // Little-endian.
     public class NetworkWriter
     {
         readonly MemoryStream stream = new();
@@ -61,16 +57,7 @@ namespace UnityEngine.Networking
         public void Write(uint value) => writer.Write(value);
         public void Write(ulong value) => writer.Write(value);
         public void Write(float value) => writer.Write(value);
-        public void Write(string value)
-        {
-            var bytes = Encoding.UTF8.GetBytes(value ?? "");
-            if (bytes.Length > ushort.MaxValue) throw new IndexOutOfRangeException("String too long for NetworkWriter.");
-            writer.Write((ushort)bytes.Length); writer.Write(bytes);
-        }
-        public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(NetworkInstanceId value) => Write(value.Value);
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
-        public byte[] AsArray() => ToArray();
     }
 
     // Reads what NetworkWriter wrote; reading past the end throws EndOfStreamException.
@@ -84,13 +71,5 @@ namespace UnityEngine.Networking
         public uint ReadUInt32() => reader.ReadUInt32();
         public ulong ReadUInt64() => reader.ReadUInt64();
         public float ReadSingle() => reader.ReadSingle();
-        public string ReadString()
-        {
-            int count = reader.ReadUInt16(); var bytes = reader.ReadBytes(count);
-            if (bytes.Length != count) throw new EndOfStreamException();
-            return Encoding.UTF8.GetString(bytes);
-        }
-        public Vector3 ReadVector3() => new(ReadSingle(), ReadSingle(), ReadSingle());
-        public NetworkInstanceId ReadNetworkId() => new(ReadUInt32());
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine.SceneManagement
         public int handle => data?.handle ?? 0;
         public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => isLoaded;
-        public int rootCount => GetRootGameObjects().Length;
         // The live root objects of this scene, in creation order.
         public GameObject[] GetRootGameObjects()
         {

@@ -8,7 +8,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 }
 
