@@ -46,6 +46,7 @@ internal sealed class EclipseLobbyNote : MonoBehaviour
             foreach (LanguageTextMeshController source in notice.GetComponentsInChildren<LanguageTextMeshController>(true))
                 source.enabled = false;
             label = notice.GetComponentInChildren<TMP_Text>(true);
+            last = "";
             if (label) label.richText = true;
             foreach (Graphic graphic in notice.GetComponentsInChildren<Graphic>(true))
                 graphic.raycastTarget = false;
