@@ -36,11 +36,10 @@ namespace DalsaNia
 		private readonly Dictionary<DamageInfo,HealthComponent> classified = new Dictionary<DamageInfo,HealthComponent>();
 		private FieldInfo passenger; private bool curseAttached;
 		/// <summary>
-		/// Applies only on the server, in an Eclipse run, with a selected difficulty value of 10 or
-		/// above.
+		/// Applies only on the server, in an Eclipse run, at Eclipse 8 or higher.
 		/// </summary>
 		private bool Active { get { var config=settings(); return Ready && config!=null && config.AbilityCurseExemption && NetworkServer.active
-			&& Run.instance is EclipseRun && (int)Run.instance.selectedDifficulty>=10; } }
+			&& Run.instance is EclipseRun && Run.instance.selectedDifficulty>=DifficultyIndex.Eclipse8; } }
 		internal AbilityCurseFeature(Func<PhaseSettings> settings,Func<PhaseSettings> descriptionSettings,ManualLogSource log)
 		{ this.settings=settings; this.descriptionSettings=descriptionSettings; this.log=log; }
 		/// <summary>

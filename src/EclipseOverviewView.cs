@@ -111,7 +111,7 @@ internal sealed class EclipseOverviewView : System.IDisposable
         // The roster area is pinned to the top of the left column and starts 44 below it, under
         // the title. Its height is set in Tick, which overrides the anchors ScrollViewport gave
         // it.
-        rosterArea.anchoredPosition = new Vector2(0, -44);
+        rosterArea.anchoredPosition = new Vector2(0, -(float)EclipseOverviewLayout.HeaderHeight);
         AddRosterScrollbar(rosterScroll);
         BuildSharedBadges(left.transform, header);
         grid.transform.SetParent(rosterViewport, false);
@@ -199,7 +199,7 @@ internal sealed class EclipseOverviewView : System.IDisposable
         // The badge panel sits below the roster at the computed BadgeTop and has a fixed height of
         // 120.
         badgePanel.anchoredPosition = new Vector2(0, -(float)layout.BadgeTop);
-        badgePanel.sizeDelta = new Vector2(0, 120);
+        badgePanel.sizeDelta = new Vector2(0, (float)EclipseOverviewLayout.BadgePanelHeight);
         // Eight badges with seven 12-unit gaps: 8 × size + 7 × 12. For example, a badge size of 40
         // gives a row 404 wide.
         badgeRow.sizeDelta = new Vector2((float)(8 * layout.BadgeSize + 84), (float)layout.BadgeSize);

@@ -39,8 +39,8 @@ internal sealed class EventCreditLease : IDisposable
                // the catch, covers it.
                owned.Add((director, copy));
                // The boost is 1.2, so 100 credit becomes 120, and Dispose divides it back.
-               director.monsterCredit *= 1.2f; director.creditMultiplier *= 1.2f;
-               foreach (var wave in copy) { Scale(multiplier, wave, 1.2f); Scale(accumulated, wave, 1.2f); }
+               director.monsterCredit *= GameplayRules.EventCreditMultiplier; director.creditMultiplier *= GameplayRules.EventCreditMultiplier;
+               foreach (var wave in copy) { Scale(multiplier, wave, GameplayRules.EventCreditMultiplier); Scale(accumulated, wave, GameplayRules.EventCreditMultiplier); }
             }
       }
       catch { Dispose(); throw; }
@@ -50,5 +50,5 @@ internal sealed class EventCreditLease : IDisposable
    /// A destroyed director skips credit restoration, but its waves are still scaled back. Clearing
    /// the list makes a second Dispose do nothing.
    /// </summary>
-   public void Dispose() { foreach (var item in owned) { if (item.Director) { item.Director.monsterCredit /= 1.2f; item.Director.creditMultiplier /= 1.2f; } foreach (var wave in item.Waves) { Scale(multiplier, wave, 1f / 1.2f); Scale(accumulated, wave, 1f / 1.2f); } } owned.Clear(); }
+   public void Dispose() { foreach (var item in owned) { if (item.Director) { item.Director.monsterCredit /= GameplayRules.EventCreditMultiplier; item.Director.creditMultiplier /= GameplayRules.EventCreditMultiplier; } foreach (var wave in item.Waves) { Scale(multiplier, wave, 1f / GameplayRules.EventCreditMultiplier); Scale(accumulated, wave, 1f / GameplayRules.EventCreditMultiplier); } } owned.Clear(); }
 }

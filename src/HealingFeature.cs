@@ -80,7 +80,7 @@ namespace DalsaNia {
       int corpsebloom = CorpsebloomCount(self);
       // Worked example: a 100 heal with 2 Corpsebloom stacks admits 75 * 3 = 225. The RepeatHeal
       // proc then keeps the native Corpsebloom path from boosting it again.
-      double baseline = amount * 0.75;
+      double baseline = amount * HealingEconomyRules.AdmissionFactor;
       if (nonRegen && corpsebloom > 0 && !mask.HasProc(ProcType.RepeatHeal)) {
         baseline *= 1d + corpsebloom; mask.AddProc(ProcType.RepeatHeal);
       }

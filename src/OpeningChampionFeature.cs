@@ -314,7 +314,7 @@ namespace DalsaNia
             // descriptionSettings, not the run settings.
             string text=orig(self,token);return Ready&&descriptionSettings()?.OpeningChampion==true&&
                 Regex.IsMatch(token,@"^ECLIPSE_[1-8]_DESCRIPTION$")?
-                EclipseDescriptionText.ReplaceLine(text,1,"Stages start with a boss enemy costing no credits that yields little gold."):text;
+                EclipseDescriptionText.ReplaceLine(text,1,EclipseDescriptionText.Level1):text;
         }
         public void Dispose()
         {

@@ -315,7 +315,7 @@ namespace DalsaNia
             PhaseSettings current = descriptionSettings();
             // E2 enabled without replacement shows the vanilla text.
             if (current == null || current.E2Enabled && !current.E2Replacement) return text;
-            string replacement = current.E2Enabled ? "Teleporter credits increased +20%; removes stage-wide charging." : "E2 disabled (DalsaNia)";
+            string replacement = current.E2Enabled ? EclipseDescriptionText.Level2 : "E2 disabled (DalsaNia)";
             return EclipseDescriptionText.ReplaceLine(text, 2, replacement);
         }
 
@@ -407,7 +407,7 @@ namespace DalsaNia
         {
             // The cursor lands after the 0.5 constant. The delegate receives that 0.5 and self and
             // returns 1 when neutralized. For example, radius × 0.5 becomes radius × 1.
-            int at = TeleporterPatchPattern.FindMultiplier(il.Body.Instructions.ToArray(), 4);
+            int at = TeleporterPatchPattern.FindMultiplier(il.Body.Instructions.ToArray(), (int)DifficultyIndex.Eclipse2);
             ILCursor c = new ILCursor(il) { Index = at + 1 };
             c.Emit(OpCodes.Ldarg_0); // HoldoutZoneController self
             c.EmitDelegate<Func<float, HoldoutZoneController, float>>((vanilla, zone) => neutralize(zone) ? 1f : vanilla);
