@@ -25,7 +25,7 @@ internal static class HealingEconomyPatterns
    internal static int CurseCoefficient(IReadOnlyList<Instruction> code) { int coefficient = One(code, i => i.OpCode == OpCodes.Ldc_R4 && (float)i.Operand == .4f, "E8 curse coefficient"); if (!code.Skip(Math.Max(0, coefficient - 12)).Take(12).Any(i => Call(i, "RoR2.HealthComponent", "get_fullCombinedHealth")) || !code.Skip(coefficient).Take(15).Any(i => (i.Operand as FieldReference)?.Name == "PermanentCurse")) throw new InvalidOperationException("E8 curse coefficient context changed."); return coefficient; }
    internal static int DamageCall(IReadOnlyList<Instruction> code) => One(code, i => Call(i, "RoR2.HealthComponent", "TakeDamage"), "Ability health-cost call");
 
-   internal static (int HealerLdarg3, int EclipseDivisor, int EntryLdarg0, int BaselineLoad, int ConversionStore) HealLayout(IReadOnlyList<Instruction> code)
+   internal static (int EclipseDivisor, int HealerLdarg3, int EntryLdarg0, int ValidityGate, int ConversionStore) HealLayout(IReadOnlyList<Instruction> code)
    {
       // Fixed offsets are expected: ldc.i4.7 right after the difficulty getter, then ldc.r4 2,
       // div, starg.s and ldarg.3 starting at d + 4.

@@ -168,9 +168,9 @@ namespace DalsaNia {
         Action<ILCursor> emitRepeatGate, Action<ILCursor> emitDivisor,
         Action<ILCursor> emitConsumeRelease) {
       var layout = HealingEconomyPatterns.HealLayout(il.Body.Instructions.ToArray());
-      var multiplier = il.Body.Instructions[layout.Item1]; var divisorLoad = il.Body.Instructions[layout.Item2];
-      var bonus = il.Body.Instructions[layout.Item3]; var boostGate = il.Body.Instructions[layout.Item4];
-      var normalReturn = il.Body.Instructions[layout.Item5];
+      var divisor = il.Body.Instructions[layout.EclipseDivisor]; var nonRegenLoad = il.Body.Instructions[layout.HealerLdarg3];
+      var critEntry = il.Body.Instructions[layout.EntryLdarg0]; var validityGate = il.Body.Instructions[layout.ValidityGate];
+      var conversion = il.Body.Instructions[layout.ConversionStore];
       // Local 0 is read as the baseline and local 1 as the crit flag. Their types are checked so a
       // changed Heal body fails here, and Enable then keeps native healing.
       if (il.Body.Variables[0].VariableType.MetadataType != MetadataType.Single ||
@@ -179,8 +179,8 @@ namespace DalsaNia {
       var release = new Mono.Cecil.Cil.VariableDefinition(il.Module.TypeSystem.Int32);
       il.Body.Variables.Add(release);
       var add = new ILCursor(il);
-      normalReturn.OpCode = Mono.Cecil.Cil.OpCodes.Nop; normalReturn.Operand = null;
-      add.Goto(normalReturn, MoveType.After);
+      conversion.OpCode = Mono.Cecil.Cil.OpCodes.Nop; conversion.Operand = null;
+      add.Goto(conversion, MoveType.After);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_1);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_2); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_3);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc_1); add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc, release);
@@ -188,13 +188,13 @@ namespace DalsaNia {
       add.Emit(Mono.Cecil.Cil.OpCodes.Brfalse, admitted);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_R4, 0f); add.Emit(Mono.Cecil.Cil.OpCodes.Ret);
       add.MarkLabel(admitted); add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_I4_0);
-      divisorLoad.OpCode = Mono.Cecil.Cil.OpCodes.Nop; divisorLoad.Operand = null;
-      add.Goto(divisorLoad, MoveType.After);
+      nonRegenLoad.OpCode = Mono.Cecil.Cil.OpCodes.Nop; nonRegenLoad.Operand = null;
+      add.Goto(nonRegenLoad, MoveType.After);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_3);
       emitRepeatGate(add);
-      add.Goto(multiplier, MoveType.After);
+      add.Goto(divisor, MoveType.After);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); emitDivisor(add);
-      bonus.OpCode = Mono.Cecil.Cil.OpCodes.Nop; bonus.Operand = null; add.Goto(bonus, MoveType.After);
+      critEntry.OpCode = Mono.Cecil.Cil.OpCodes.Nop; critEntry.Operand = null; add.Goto(critEntry, MoveType.After);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); emitConsumeRelease(add);
       add.Emit(Mono.Cecil.Cil.OpCodes.Stloc, release);
       var normalRouting = add.DefineLabel();
@@ -206,7 +206,7 @@ namespace DalsaNia {
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_I4_2);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ceq);
       add.Emit(Mono.Cecil.Cil.OpCodes.Stloc_1);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Br, boostGate);
+      add.Emit(Mono.Cecil.Cil.OpCodes.Br, validityGate);
       add.MarkLabel(normalRouting);
       add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
     }

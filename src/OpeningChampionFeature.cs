@@ -102,9 +102,9 @@ namespace DalsaNia
             // Guards against counting one stage twice.
             if(!NetworkServer.active||stage==current)return;
             ResetStage();stage=current;ordinal++;
-            var current2=SceneCatalog.GetSceneDefForCurrentScene();
+            var scene=SceneCatalog.GetSceneDefForCurrentScene();
             // Ineligible stages stop the gate here and leave rng null, so Tick does nothing.
-            if(!Active||!current2||!SpawningRules.OpeningScene(current2.cachedName)){gate.Stop();return;}
+            if(!Active||!scene||!SpawningRules.OpeningScene(scene.cachedName)){gate.Stop();return;}
             // Seeds from the run seed and the stage ordinal, so the same run seed reproduces the
             // same rolls per stage. Both elite rolls are drawn before card selection consumes the
             // generator.
