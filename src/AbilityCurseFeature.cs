@@ -83,11 +83,11 @@ namespace DalsaNia
 		{ if(!Active || source==null || !source || source.healthComponent!=victim || source.bodyIndex!=BodyCatalog.FindBodyIndex(bodyName)) {victim.TakeDamage(info); return;}
 			// Marks this DamageInfo only for the duration of the call. The finally restores any
 			// outer mark on the same instance, so nested hits and exceptions leave no stale entry.
-			bool had; HealthComponent previous; had=classified.TryGetValue(info,out previous); classified[info]=victim;
+			bool had=classified.TryGetValue(info,out HealthComponent previous); classified[info]=victim;
 			try { victim.TakeDamage(info); } finally { if(had) classified[info]=previous; else classified.Remove(info); } }
 		private bool Exempt(HealthComponent victim,DamageInfo info)
 		{ if(!Active || !victim.body || victim.body.teamComponent.teamIndex!=TeamIndex.Player) return false;
-			HealthComponent charged; if(classified.TryGetValue(info,out charged) && charged==victim) return true;
+			if(classified.TryGetValue(info,out HealthComponent charged) && charged==victim) return true;
 			// The Captain path needs self-inflicted utility damage from a projectile the Captain
 			// owns, of the named airstrike type. A negative catalog index means no exemption.
 			if(victim.body.bodyIndex!=BodyCatalog.FindBodyIndex("CaptainBody") || info.attacker!=victim.gameObject || !info.inflictor || info.damageType.damageSource!=DamageSource.Utility) return false;

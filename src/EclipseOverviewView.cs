@@ -88,7 +88,7 @@ internal sealed class EclipseOverviewView : System.IDisposable
         // These snapshots must be taken before the grid and the ready button are reparented,
         // because they record the original parent and sibling index.
         gridState = new(grid.transform as RectTransform);
-        startState = new((readyButton.transform as RectTransform));
+        startState = new(readyButton.transform as RectTransform);
         oldCellSize = grid.cellSize;
         oldSpacing = grid.spacing;
         oldConstraint = grid.constraint;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
 using BepInEx.Logging;
 using Mono.Cecil;
+using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using RoR2;
 using UnityEngine;
@@ -176,39 +176,39 @@ namespace DalsaNia {
       if (il.Body.Variables[0].VariableType.MetadataType != MetadataType.Single ||
           il.Body.Variables[1].VariableType.MetadataType != MetadataType.Boolean)
         throw new InvalidOperationException("Healing baseline/critical local types changed.");
-      var release = new Mono.Cecil.Cil.VariableDefinition(il.Module.TypeSystem.Int32);
+      var release = new VariableDefinition(il.Module.TypeSystem.Int32);
       il.Body.Variables.Add(release);
       var add = new ILCursor(il);
-      conversion.OpCode = Mono.Cecil.Cil.OpCodes.Nop; conversion.Operand = null;
+      conversion.OpCode = OpCodes.Nop; conversion.Operand = null;
       add.Goto(conversion, MoveType.After);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_1);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_2); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_3);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc_1); add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc, release);
+      add.Emit(OpCodes.Ldarg_0); add.Emit(OpCodes.Ldarg_1);
+      add.Emit(OpCodes.Ldarg_2); add.Emit(OpCodes.Ldarg_3);
+      add.Emit(OpCodes.Ldloc_1); add.Emit(OpCodes.Ldloc, release);
       emitAdmission(add); var admitted = add.DefineLabel();
-      add.Emit(Mono.Cecil.Cil.OpCodes.Brfalse, admitted);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_R4, 0f); add.Emit(Mono.Cecil.Cil.OpCodes.Ret);
-      add.MarkLabel(admitted); add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_I4_0);
-      nonRegenLoad.OpCode = Mono.Cecil.Cil.OpCodes.Nop; nonRegenLoad.Operand = null;
+      add.Emit(OpCodes.Brfalse, admitted);
+      add.Emit(OpCodes.Ldc_R4, 0f); add.Emit(OpCodes.Ret);
+      add.MarkLabel(admitted); add.Emit(OpCodes.Ldc_I4_0);
+      nonRegenLoad.OpCode = OpCodes.Nop; nonRegenLoad.Operand = null;
       add.Goto(nonRegenLoad, MoveType.After);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_3);
+      add.Emit(OpCodes.Ldarg_0); add.Emit(OpCodes.Ldarg_3);
       emitRepeatGate(add);
       add.Goto(divisor, MoveType.After);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); emitDivisor(add);
-      critEntry.OpCode = Mono.Cecil.Cil.OpCodes.Nop; critEntry.Operand = null; add.Goto(critEntry, MoveType.After);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); emitConsumeRelease(add);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Stloc, release);
+      add.Emit(OpCodes.Ldarg_0); emitDivisor(add);
+      critEntry.OpCode = OpCodes.Nop; critEntry.Operand = null; add.Goto(critEntry, MoveType.After);
+      add.Emit(OpCodes.Ldarg_0); emitConsumeRelease(add);
+      add.Emit(OpCodes.Stloc, release);
       var normalRouting = add.DefineLabel();
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc, release);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Brfalse, normalRouting);
+      add.Emit(OpCodes.Ldloc, release);
+      add.Emit(OpCodes.Brfalse, normalRouting);
       // Release mode 2 means a crit. The crit local is overwritten before jumping to the boost
       // gate.
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldloc, release);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldc_I4_2);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ceq);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Stloc_1);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Br, validityGate);
+      add.Emit(OpCodes.Ldloc, release);
+      add.Emit(OpCodes.Ldc_I4_2);
+      add.Emit(OpCodes.Ceq);
+      add.Emit(OpCodes.Stloc_1);
+      add.Emit(OpCodes.Br, validityGate);
       add.MarkLabel(normalRouting);
-      add.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
+      add.Emit(OpCodes.Ldarg_0);
     }
 
     internal static void ApplyEconomy(ILContext il, Action<ILCursor> emitAmount) {
@@ -216,9 +216,9 @@ namespace DalsaNia {
       var original = il.Body.Instructions[factor + 2];
       // The five instructions around the factor are turned into no-ops. The amount delegate then
       // leaves its value where the last of them stood.
-      for (int i = factor - 2; i <= factor + 2; i++) { il.Body.Instructions[i].OpCode = Mono.Cecil.Cil.OpCodes.Nop; il.Body.Instructions[i].Operand = null; }
+      for (int i = factor - 2; i <= factor + 2; i++) { il.Body.Instructions[i].OpCode = OpCodes.Nop; il.Body.Instructions[i].Operand = null; }
       var cursor = new ILCursor(il); cursor.Goto(original, MoveType.After);
-      cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_1);
+      cursor.Emit(OpCodes.Ldarg_0); cursor.Emit(OpCodes.Ldarg_1);
       emitAmount(cursor);
     }
   }

@@ -108,7 +108,7 @@ namespace DalsaNia
             // Seeds from the run seed and the stage ordinal, so the same run seed reproduces the
             // same rolls per stage. Both elite rolls are drawn before card selection consumes the
             // generator.
-            rng=new Xoroshiro128Plus(Run.instance.seed^(ulong)ordinal*15074714826142052245UL^
+            rng=new Xoroshiro128Plus(Run.instance.seed^ordinal*15074714826142052245UL^
                 6067572782258079025UL);eliteRoll=rng.nextNormalizedFloat;tierRoll=rng.nextNormalizedFloat;
         }
 
@@ -297,10 +297,10 @@ namespace DalsaNia
             // spawnValue never drops below 1, but exp and gold become 0 when baseReward is not
             // above Epsilon.
             rewards.spawnValue=(int)Mathf.Max(1,baseReward);
-            rewards.expReward=(uint)(baseReward>Mathf.Epsilon?
-                (uint)Mathf.Max(1,baseReward*Run.instance.compensatedDifficultyCoefficient):0);
-            rewards.goldReward=(uint)(baseReward>Mathf.Epsilon?
-                (uint)Mathf.Max(1,baseReward*reference.goldRewardCoefficient*2*Run.instance.compensatedDifficultyCoefficient):0);
+            rewards.expReward=baseReward>Mathf.Epsilon?
+                (uint)Mathf.Max(1,baseReward*Run.instance.compensatedDifficultyCoefficient):0;
+            rewards.goldReward=baseReward>Mathf.Epsilon?
+                (uint)Mathf.Max(1,baseReward*reference.goldRewardCoefficient*2*Run.instance.compensatedDifficultyCoefficient):0;
         }
 
         private void Stop(string reason){gate.Stop();log.LogWarning($"E1 opening champion skipped: {reason}. Selected normal starting health is retained; no substitute or late duplicate will spawn.");}
