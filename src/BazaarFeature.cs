@@ -94,7 +94,7 @@ namespace DalsaNia
         internal void BeginRun(ulong runSeed) { ResetVisit(); seed = runSeed; visits = 0; }
         internal void ResetVisit()
         { if (pending != null) pending.Cancelled = true; sweeping = null; root = null; refresher = null; gate.Reset(); poolWarning = refreshUnavailable = visitInitialized = false; failures.Clear(); }
-        // CORRECTNESS-CRITICAL: exact shop transform, and every merchandise slot classified.
+        // Exact shop transform, and every merchandise slot classified.
         private static bool ShopRoot(Transform candidate)
         {
             // Tolerances: within 0.1 units of the inspected position (squared 0.01), within 2
@@ -168,7 +168,7 @@ namespace DalsaNia
             PickupIndex[] fallback = pool.Where(pickup => !recyclerTargets.Contains(pickup)).ToArray();
             if (preferred.Length == 0 || fallback.Length == 0)
             {
-                // CORRECTNESS-CRITICAL: never lower the configured chain probability to fit an empty tier.
+                // Never lower the configured chain probability to fit an empty tier.
                 if (!poolWarning) { poolWarning = true; log.LogWarning("F05: one lunar branch has no eligible stock; using the available branch. Exact configured probability requires both pools."); }
             }
             return HeresyRules.Choose(preferred, fallback, probability, ref random);
@@ -215,7 +215,7 @@ namespace DalsaNia
             if (!Refresher(self)) { orig(self, activator); return; }
             try { RememberRefresher(self); EnsureVisit(self.transform.parent); }
             catch (Exception e) { DisableRefresh(self, e); orig(self, activator); return; }
-            // CORRECTNESS-CRITICAL: the inspected refresher is the only entitlement path.
+            // The inspected refresher is the only entitlement path.
             if (gate.Busy || sweeping != null || !self.available || !activator) return;
             // The price is forced to three before the affordability check, so
             // CanBeAffordedByInteractor tests the refresh price.
@@ -246,11 +246,11 @@ namespace DalsaNia
                 // refresher's existing listeners from running for this purchase. The finally block
                 // always puts them back.
                 self.onPurchase = new PurchaseEvent(); self.onPurchase.AddListener(proof); pending = plan;
-                // CORRECTNESS-CRITICAL: Paid == 3 and PurchaseEvent callback are required before rerolls or use.
+                // Paid == 3 and PurchaseEvent callback are required before rerolls or use.
                 try { orig(self, activator); }
-                // CORRECTNESS-CRITICAL: an observer throwing after the paid callback cannot erase a completed purchase.
+                // An observer throwing after the paid callback cannot erase a completed purchase.
                 catch (Exception downstream) { if (!plan.CallbackReached || plan.Paid != 3u) throw; log.LogError("F04 purchase completed; a downstream native/mod callback failed: " + downstream); }
-                // CORRECTNESS-CRITICAL: refund branches or unverified three-coin charges roll back below.
+                // Refund branches or unverified three-coin charges roll back below.
                 if (!plan.CallbackReached || plan.Paid != 3u || plan.Cancelled) throw new InvalidOperationException("Native purchase did not complete an exact three-coin transaction.");
                 // Reached only when the callback ran, exactly 3 was deducted, and ResetVisit did
                 // not set Cancelled meanwhile.
@@ -275,7 +275,7 @@ namespace DalsaNia
                 }
                 else
                 {
-                    // CORRECTNESS-CRITICAL: whole-refresh rollback on every refusal or verification failure.
+                    // Whole-refresh rollback on every refusal or verification failure.
                     try { Rollback(plan); if (plan.Paid != 0 && plan.Payer) plan.Payer.AwardLunarCoins(plan.Paid); }
                     catch (Exception e) { log.LogError("F04 refund/recovery failed; inspect the player's coins and stock: " + e); }
                     finally { if (gate.Busy) gate.Finish(false); }
