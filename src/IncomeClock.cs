@@ -1,7 +1,3 @@
-using R2API.Networking.Interfaces;
-using RoR2;
-using UnityEngine.Networking;
-
 namespace DalsaNia
 {
     // One wall-clock income tick. The clock advances by real elapsed duration
